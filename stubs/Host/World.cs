@@ -41,6 +41,12 @@ internal sealed class World
     /// </summary>
     private static readonly string[] DefaultItems = ["ElmoBronze", "PeitoralBronze", "CalcasBronze", "CapaLobo", "Amuleto", "Cinto"];
 
+    /// <summary>
+    /// Carried besides: a second set to wear as cosmetics and a weapon; a wolf cape of variant 2
+    /// and quality 3 and some wood are added after them.
+    /// </summary>
+    private static readonly string[] SpareItems = ["ElmoCouro", "PeitoralCouro", "CalcasCouro", "Espada"];
+
     internal readonly string CharacterFile;
     internal readonly ObjectDB Db;
     internal GameObject PluginObject, PlayerObject, GuiObject, HintsObject;
@@ -87,6 +93,16 @@ internal sealed class World
         BuildHints();
         PluginObject = new GameObject("BepInEx_Manager");
         PluginObject.AddComponent<Plugin>();
+        SpawnPlayer();
+        Frames(10);
+    }
+
+    /// <summary>
+    /// The local player, loaded from the character file when there is one; a new character gets
+    /// its default items.
+    /// </summary>
+    private void SpawnPlayer()
+    {
         PlayerObject = new GameObject("Player");
         PlayerObject.SetActive(false);
         PlayerObject.AddComponent<ZNetView>();
@@ -100,8 +116,54 @@ internal sealed class World
             Player.m_playerID = 4242; Player.m_playerName = "Astrid";
             Player.m_defaultItems = [.. DefaultItems.Select(Db.GetItemPrefab)];
             Player.GiveDefaultItems();
+            foreach (string prefab in SpareItems) Give(prefab);
+            Give("CapaLobo", 2).m_quality = 3;
+            Give("Madeira", 0, 20);
         }
+    }
+
+    /// <summary>
+    /// Death as the game runs it: the tombstone takes the inventory, the character is saved and
+    /// respawns from its file.
+    /// </summary>
+    internal void Die()
+    {
+        Player.m_health = 0f;
+        Player.CreateTombStone();
+        Frames(1);
+        Save();
+        UnityEngine.Object.Destroy(PlayerObject);
+        SpawnPlayer();
         Frames(10);
+    }
+
+    /// <summary>
+    /// The newest tombstone still standing.
+    /// </summary>
+    internal TombStone Grave => MonoBehaviour.LiveBehaviours.OfType<TombStone>().LastOrDefault(t => t != null);
+
+    /// <summary>
+    /// Writes one custom data entry straight into the character file (the player's save layout),
+    /// with the session stopped, and starts again from it.
+    /// </summary>
+    internal void WriteCustomData(string key, string value)
+    {
+        Stop();
+        var reader = new BinaryReader(new MemoryStream(File.ReadAllBytes(CharacterFile)));
+        int version = reader.ReadInt32();
+        long id = reader.ReadInt64();
+        string name = reader.ReadString();
+        var data = new Dictionary<string, string>();
+        for (int n = reader.ReadInt32(); n > 0; n--) data[reader.ReadString()] = reader.ReadString();
+        data[key] = value;
+        var output = new MemoryStream();
+        var writer = new BinaryWriter(output);
+        writer.Write(version); writer.Write(id); writer.Write(name); writer.Write(data.Count);
+        foreach (var pair in data) { writer.Write(pair.Key); writer.Write(pair.Value); }
+        reader.BaseStream.CopyTo(output);
+        writer.Flush();
+        File.WriteAllBytes(CharacterFile, output.ToArray());
+        Start();
     }
 
     /// <summary>
@@ -236,6 +298,7 @@ internal sealed class World
         Gui.m_containerName = Text("ContainerName", container, "");
         Gui.m_armor = Text("Armor", player, "0");
         Gui.m_weight = Text("Weight", player, "0");
+        Rect("WeightIcon", player, new Vector2(0f, 30f), new Vector2(24f, 24f)).gameObject.AddComponent<Image>().sprite = MakeSprite("peso");
         Gui.m_dragItemPrefab = drag;
         GuiObject.SetActive(true);
     }
