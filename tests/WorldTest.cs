@@ -16,6 +16,24 @@ public abstract class WorldTest : IDisposable
 
     protected WorldTest() { World = new World(_root); }
 
+    internal Inventory Bag => World.Player.GetInventory();
+    internal ItemDrop.ItemData Item(string name) => Bag.GetAllItems().First(i => i.m_dropPrefab.name == name);
+    internal InventoryElement Cell(string name) => World.Find(name).GetComponent<InventoryElement>();
+    internal InventoryElement Grid(ItemDrop.ItemData item) => World.Gui.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y);
+    internal string Message => World.Hud.m_lastMessage;
+
+    internal void Open() { World.Gui.Show(null); World.Frames(2); }
+
+    /// <summary>
+    /// Ctrl + right-click on the item's cell, as the mouse does it.
+    /// </summary>
+    internal void CtrlRightClick(ItemDrop.ItemData item)
+    {
+        ZInput.SetKey(UnityEngine.KeyCode.LeftControl, true);
+        Grid(item).GetComponent<UIInputHandler>().FireRightClick();
+        ZInput.SetKey(UnityEngine.KeyCode.LeftControl, false);
+    }
+
     public void Dispose()
     {
         World.Close();
