@@ -37,10 +37,8 @@ public sealed class CosmeticTests : WorldTest
         Assert.False(Plugin.CosmeticsReady);
         World.Restart();
         Assert.Equal(raw, World.Player.m_customData[StoreKey]);
-        Assert.Contains(ManualLogSourceLines(), l => l.Contains("Original saved data retained"));
+        Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("Original saved data retained"));
     }
-
-    private static List<string> ManualLogSourceLines() => BepInEx.Logging.ManualLogSource.Lines;
 
     [Fact]
     public void CtrlRightClickQueuesTintsAndThenFillsTheSlot()
@@ -128,9 +126,7 @@ public sealed class CosmeticTests : WorldTest
         Assert.Equal("ElmoBronze".GetStableHashCode(), vis.m_helmetItem);
         EquipHelmet();
         var cape = Bag.GetAllItems().First(i => i.m_dropPrefab.name == "CapaLobo" && i.m_variant == 2);
-        ZInput.SetKey(KeyCode.LeftControl, true);
-        Grid(cape).GetComponent<UIInputHandler>().FireRightClick();
-        ZInput.SetKey(KeyCode.LeftControl, false);
+        CtrlRightClick(cape);
         World.Frames(10);
         var zdo = World.Player.GetComponent<ZNetView>().GetZDO();
         Assert.Equal("ElmoCouro".GetStableHashCode(), vis.m_helmetItem);

@@ -22,17 +22,8 @@ public abstract class WorldTest : IDisposable
     internal InventoryElement Grid(ItemDrop.ItemData item) => World.Gui.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y);
     internal string Message => World.Hud.m_lastMessage;
 
-    internal void Open() { World.Gui.Show(null); World.Frames(2); }
-
-    /// <summary>
-    /// Ctrl + right-click on the item's cell, as the mouse does it.
-    /// </summary>
-    internal void CtrlRightClick(ItemDrop.ItemData item)
-    {
-        ZInput.SetKey(UnityEngine.KeyCode.LeftControl, true);
-        Grid(item).GetComponent<UIInputHandler>().FireRightClick();
-        ZInput.SetKey(UnityEngine.KeyCode.LeftControl, false);
-    }
+    internal void Open() => World.Open();
+    internal void CtrlRightClick(ItemDrop.ItemData item) => World.CtrlRightClick(Grid(item).GetComponent<UIInputHandler>());
 
     public void Dispose()
     {

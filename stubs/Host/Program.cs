@@ -60,14 +60,10 @@ bool Run(string[] w)
     switch (w[0])
     {
         case "ajuda": Out.Write(Help); break;
-        case "abrir": world.Gui.Show(null); world.Frames(2); break;
+        case "abrir": world.Open(); break;
         case "fechar": world.Gui.Hide(); break;
         case "ver": world.Frames(1); Show(); break;
-        case "ctrl":
-            ZInput.SetKey(KeyCode.LeftControl, true);
-            Input(w[1]).FireRightClick();
-            ZInput.SetKey(KeyCode.LeftControl, false);
-            break;
+        case "ctrl": World.CtrlRightClick(Input(w[1])); break;
         case "direito": Input(w[1]).FireRightClick(); break;
         case "arrastar": Drag(w[1], w[2]); break;
         case "olho": world.Find("VCM_Visibility_" + int.Parse(w[1])).GetComponent<Button>().Press(); break;
@@ -136,17 +132,17 @@ void Drag(string from, string to)
 {
     var source = Cell(from);
     var target = Cell(to);
+    var press = source.GetComponent<UIInputHandler>();
+    press.m_onLeftDown?.Invoke(press);
     if (from.StartsWith("c:"))
     {
         var handler = source.GetComponent<UIDragHandler>();
-        source.GetComponent<UIInputHandler>().m_onLeftDown?.Invoke(source.GetComponent<UIInputHandler>());
         handler.m_onBeginDrag?.Invoke(handler);
         ZInput.pointerPosition = target.transform.position;
         handler.m_onDrag?.Invoke(handler);
         handler.m_onEndDrag?.Invoke(handler);
         return;
     }
-    source.GetComponent<UIInputHandler>().m_onLeftDown?.Invoke(source.GetComponent<UIInputHandler>());
     ZInput.pointerPosition = target.transform.position;
     if (to.StartsWith("i:") || to.StartsWith("t:")) target.GetComponent<UIInputHandler>().m_onLeftDown?.Invoke(target.GetComponent<UIInputHandler>());
     else target.GetComponent<UIDragHandler>().m_onReleasedOn?.Invoke(target.GetComponent<UIDragHandler>());
@@ -174,11 +170,11 @@ void Show()
         Out.WriteLine("  " + item.m_gridPos + " " + item.m_shared.m_name + " q" + item.m_quality +
             (player.IsItemEquiped(item) ? " [equipado]" : "") + (element != null && InventoryGui.IsVisible() ? " tela: " + Look(element) : ""));
     }
+    var openEye = (Sprite)typeof(CosmeticPanel).GetField("_eyeOpen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     if (Active("VCM_CosmeticPanel"))
         for (int i = 0; i < 4; i++)
         {
-            var eye = world.Find("VCM_Visibility_" + i).Find("Eye").GetComponent<Image>();
-            bool open = eye.sprite == (Sprite)typeof(CosmeticPanel).GetField("_eyeOpen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            bool open = world.Find("VCM_Visibility_" + i).Find("Eye").GetComponent<Image>().sprite == openEye;
             Out.WriteLine("  Cosmético " + cosmeticNames[i] + ": " + Look(Cell("c:" + i)) + ", olho " + (open ? "aberto" : "fechado"));
         }
     if (Active("VCM_ArmorPanel"))

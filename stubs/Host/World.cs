@@ -193,6 +193,18 @@ internal sealed class World
         File.WriteAllBytes(CharacterFile, pkg.GetArray());
     }
 
+    internal void Open() { Gui.Show(null); Frames(2); }
+
+    /// <summary>
+    /// Ctrl + right-click on a cell, as the mouse does it.
+    /// </summary>
+    internal static void CtrlRightClick(UIInputHandler input)
+    {
+        ZInput.SetKey(KeyCode.LeftControl, true);
+        input.FireRightClick();
+        ZInput.SetKey(KeyCode.LeftControl, false);
+    }
+
     internal void Frames(int count, float deltaTime = 0.1f)
     {
         for (int i = 0; i < count; i++) PlayerLoop.RunFrame(deltaTime);
