@@ -116,7 +116,7 @@ public sealed class CosmeticTests : WorldTest
         Cell("VCM_Slot_Cabeça").GetComponent<UIInputHandler>().FireRightClick();
         World.Frames(10);
         Assert.Same(helmet, Plugin.Cosmetics.GetItem(0));
-        Assert.NotEqual("", Message);
+        Assert.Equal("Inventário cheio. O cosmético foi mantido.", Message);
     }
 
     [Fact]
@@ -152,8 +152,22 @@ public sealed class CosmeticTests : WorldTest
     public void TransfersAndSavesWriteSnapshots()
     {
         EquipHelmet();
-        World.Save();
         string folder = Path.Combine(Paths.ConfigPath, "VCM_Backups", "4242");
-        Assert.NotEmpty(Directory.GetFiles(folder));
+        Assert.Single(Directory.GetFiles(folder, "main-*.snapshot"));
+        World.Save();
+        Assert.Equal(2, Directory.GetFiles(folder, "main-*.snapshot").Length);
+    }
+
+    [Fact]
+    public void InvalidStateBlocksTheTransferAndNothingMoves()
+    {
+        Open();
+        Item("Madeira").m_gridPos = Item("Espada").m_gridPos;
+        var helmet = Item("ElmoCouro");
+        CtrlRightClick(helmet);
+        World.Frames(10);
+        Assert.Equal("Operação bloqueada: integridade ou backup indisponível.", Message);
+        Assert.Null(Plugin.Cosmetics.GetItem(0));
+        Assert.True(Bag.ContainsItem(helmet));
     }
 }

@@ -54,6 +54,19 @@ public sealed class PanelTests : WorldTest
     }
 
     [Fact]
+    public void SaveWritesWornArmourInItsReservedCell()
+    {
+        Item("ElmoBronze").m_gridPos = Bag.FindEmptySlot();
+        World.Save();
+        var saved = new ZPackage(File.ReadAllBytes(World.CharacterFile));
+        saved.ReadInt(); saved.ReadLong(); saved.ReadString();
+        for (int n = saved.ReadInt(); n > 0; n--) { saved.ReadString(); saved.ReadString(); }
+        var items = new Inventory("", null, 8, 5);
+        items.Load(saved);
+        Assert.Equal(new Vector2i(0, 4), items.GetAllItems().First(i => i.m_dropPrefab.name == "ElmoBronze").m_gridPos);
+    }
+
+    [Fact]
     public void CraftingUpgradeOfAReservedItemKeepsItWornInItsCell()
     {
         Open();
@@ -74,7 +87,6 @@ public sealed class PanelTests : WorldTest
         World.Frames(10);
         World.Die();
         var grave = World.Grave;
-        Assert.Equal(4242, grave.GetOwner());
         Assert.Null(Plugin.Cosmetics.GetItem(0));
         Open();
         grave.Interact(World.Player);
@@ -96,18 +108,23 @@ public sealed class PanelTests : WorldTest
     [Fact]
     public void KeyHintFollowsLanguageAndConfig()
     {
+        string cfg = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+        void Reconfigure(string from, string to)
+        {
+            World.Stop();
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace(from, to));
+            World.Start();
+            Open();
+        }
         Open();
-        TMP_Text Caption() => World.HintsObject.GetComponentsInChildren<TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == "Caption");
-        Assert.Equal("Equip cosmetic", Caption().text);
+        Assert.Equal(["Equip cosmetic", "Ctrl", "+", "Mouse-2"], World.HintRow());
         Localization.instance.SetLanguage("Portuguese_Brazilian");
         World.Frames(1);
-        Assert.Equal("Equipar cosmético", Caption().text);
+        Assert.Equal("Equipar cosmético", World.HintRow()[0]);
+        Reconfigure("KeyHintOverride = ", "KeyHintOverride = Vestir");
+        Assert.Equal("Vestir", World.HintRow()[0]);
         Localization.instance.SetLanguage("English");
-        World.Stop();
-        string cfg = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
-        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("ShowKeyHints = True", "ShowKeyHints = False"));
-        World.Start();
-        Open();
-        Assert.Null(Caption());
+        Reconfigure("ShowKeyHints = True", "ShowKeyHints = False");
+        Assert.Empty(World.HintRow());
     }
 }

@@ -14,7 +14,14 @@ public abstract class WorldTest : IDisposable
     private readonly string _root = Path.Combine(Path.GetTempPath(), "vcm-" + Guid.NewGuid().ToString("N"));
     internal readonly World World;
 
-    protected WorldTest() { World = new World(_root); }
+    /// <summary>
+    /// The log is cleared first, so a test sees only the lines of its own world.
+    /// </summary>
+    protected WorldTest()
+    {
+        BepInEx.Logging.ManualLogSource.Lines.Clear();
+        World = new World(_root);
+    }
 
     internal Inventory Bag => World.Player.GetInventory();
     internal ItemDrop.ItemData Item(string name) => Bag.GetAllItems().First(i => i.m_dropPrefab.name == name);

@@ -191,8 +191,8 @@ void Show()
         if (Active(column))
             Out.WriteLine("  Túmulo, " + world.Find(column).Find("Title").GetComponent<TMP_Text>().text + ": " +
                 string.Join(", ", world.Find(column).GetComponentsInChildren<InventoryElement>().Select(Look)));
-    var hint = world.HintsObject.GetComponentsInChildren<TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == "Caption");
-    Out.WriteLine("Dica: " + (hint != null ? hint.text + " Ctrl + Mouse-2" : "oculta"));
+    string[] hint = world.HintRow();
+    Out.WriteLine("Dica: " + (hint.Length > 0 ? string.Join(" ", hint) : "oculta"));
     var vis = player.GetComponent<VisEquipment>();
     var zdo = player.GetComponent<ZNetView>().GetZDO();
     Out.WriteLine("Visual: elmo " + Prefab(vis.m_helmetItem) + ", peitoral " + Prefab(vis.m_chestItem) + ", pernas " + Prefab(vis.m_legItem) +

@@ -236,6 +236,19 @@ internal sealed class World
         return null;
     }
 
+    /// <summary>
+    /// The texts of the plug-in's key hint row in view, left to right: caption, Ctrl key box, plus
+    /// sign and Mouse-2 key box; empty while no row shows.
+    /// </summary>
+    internal string[] HintRow()
+    {
+        var caption = HintsObject.GetComponentsInChildren<TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == "Caption");
+        if (caption == null) return [];
+        var content = caption.transform.parent;
+        return [caption.text, content.Find("CtrlKey").Find("Key").GetComponent<TMP_Text>().text,
+            content.Find("Plus").GetComponent<TMP_Text>().text, content.Find("MouseKey").Find("Key").GetComponent<TMP_Text>().text];
+    }
+
     private static Sprite MakeSprite(string name) => Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
 
     private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
