@@ -26,7 +26,6 @@ public class InventoryGui : MonoBehaviour
     private Animator m_animator;
     private ItemDrop.ItemData m_dragItem;
     private Inventory m_dragInventory;
-    private int m_dragAmount;
     private GameObject m_dragGo;
     private Container m_currentContainer;
 
@@ -192,7 +191,6 @@ public class InventoryGui : MonoBehaviour
         if (m_dragGo != null) { Destroy(m_dragGo); m_dragGo = null; }
         m_dragItem = item;
         m_dragInventory = inventory;
-        m_dragAmount = amount;
         if (item != null && m_dragItemPrefab != null)
         {
             m_dragGo = Instantiate(m_dragItemPrefab, transform);
@@ -208,8 +206,7 @@ public class SplitDialog : MonoBehaviour
 
 public class EffectList
 {
-    public int m_created;
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot) { m_created++; return new GameObject[0]; }
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot) => new GameObject[0];
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -316,14 +313,15 @@ public class UITooltip : MonoBehaviour
 {
     public string m_topic = "", m_text = "";
     public RectTransform m_anchor;
-    public static UITooltip s_shown;
 
     public void Set(string topic, string text, RectTransform anchor, Vector2 offset)
     {
         m_topic = topic; m_text = text; m_anchor = anchor;
     }
-    public void Show() { if (!string.IsNullOrEmpty(m_topic) || !string.IsNullOrEmpty(m_text)) s_shown = this; }
-    public static void HideTooltip() { s_shown = null; }
+    /// <summary>
+    /// The stand-in shows no tooltip, so there is nothing to hide.
+    /// </summary>
+    public static void HideTooltip() { }
 }
 
 /// <summary>
@@ -336,8 +334,6 @@ public class UIInputHandler : MonoBehaviour
 
     public void FireLeftClick() { m_onLeftDown?.Invoke(this); m_onLeftUp?.Invoke(this); m_onLeftClick?.Invoke(this); }
     public void FireRightClick() { m_onRightDown?.Invoke(this); m_onRightUp?.Invoke(this); m_onRightClick?.Invoke(this); }
-    public void FirePointerEnter() { m_onPointerEnter?.Invoke(this); GetComponent<UITooltip>()?.Show(); }
-    public void FirePointerExit() { m_onPointerExit?.Invoke(this); UITooltip.HideTooltip(); }
 }
 
 public class UIDragHandler : MonoBehaviour
@@ -371,7 +367,7 @@ public class KeyHints : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     public string m_lastMessage = "";
 

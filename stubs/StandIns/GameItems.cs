@@ -119,15 +119,12 @@ public class ObjectDB : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private int m_width, m_height;
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetWidth() => m_width;
@@ -211,17 +208,6 @@ public class Inventory
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
-    }
-
-    /// <summary>
-    /// Moves an item of this inventory to another free cell of the same grid.
-    /// </summary>
-    public bool MoveItemToThis(ItemDrop.ItemData item, int x, int y)
-    {
-        if (!m_inventory.Contains(item) || x < 0 || y < 0 || x >= m_width || y >= m_height || GetItemAt(x, y) != null) return false;
-        item.m_gridPos = new Vector2i(x, y);
         Changed();
         return true;
     }

@@ -105,7 +105,6 @@ public class TombStone : MonoBehaviour
     }
 
     public long GetOwner() => m_nview.GetZDO().GetLong(ZDOVars.s_owner);
-    public string GetOwnerName() => m_nview.GetZDO().GetString(ZDOVars.s_ownerName);
 
     public bool Interact(Humanoid character)
     {
@@ -142,7 +141,6 @@ public class ZoneSystem
     public static ZoneSystem instance;
     private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key, bool value) { if (value) m_globalKeys.Add(key); else m_globalKeys.Remove(key); }
 }
 
 /// <summary>
@@ -204,7 +202,6 @@ public class Localization
 
     public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) { m_language = language; m_words.Clear(); }
-    public void AddWord(string key, string value) { m_words[key] = value; }
 
     public string Localize(string text)
     {

@@ -458,7 +458,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point, Bilinear }
-    public enum KeyCode { None, Mouse1, LeftControl, RightControl }
+    public enum KeyCode { None, LeftControl, RightControl }
 
     public class Material : Object { }
 
@@ -470,16 +470,13 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
         public void SetPixels32(Color32[] colors) { _pixels = (Color32[])colors.Clone(); }
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public Vector4 border { get; set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public class Animator : Behaviour
