@@ -221,8 +221,6 @@ internal sealed class World
         return Player.GetInventory().AddItem(item) ? item : null;
     }
 
-    internal InventoryElement Element(InventoryGrid grid, Vector2i pos) => grid.GetElement(pos.x, pos.y);
-
     /// <summary>
     /// The plug-in's own GUI pieces are found by the names it gives them.
     /// </summary>
