@@ -281,7 +281,7 @@ public class Player : Humanoid
         grave.transform.position = transform.position;
         grave.SetActive(true);
         container.GetInventory().MoveInventoryToGrave(m_inventory);
-        tombStone.Setup(m_playerName, m_playerID);
+        tombStone.Setup(m_playerID);
     }
 }
 
@@ -349,5 +349,4 @@ public static class ZDOVars
     public static readonly int s_shoulderItemQuality = "ShoulderItemQuality".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
-    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
 }

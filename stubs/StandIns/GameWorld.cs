@@ -98,11 +98,7 @@ public class TombStone : MonoBehaviour
         m_container = GetComponent<Container>();
     }
 
-    public void Setup(string ownerName, long ownerUID)
-    {
-        m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
-        m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
-    }
+    public void Setup(long ownerUID) => m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
 
     public long GetOwner() => m_nview.GetZDO().GetLong(ZDOVars.s_owner);
 
@@ -190,32 +186,15 @@ public static class ZInput
 }
 
 /// <summary>
-/// The language table: "$token" words in a text are replaced by the selected language's entry;
-/// unknown tokens are left as they are.
+/// The language table. The stand-in holds no words, so every text comes back as it is.
 /// </summary>
 public class Localization
 {
     private static Localization s_instance;
     public static Localization instance => s_instance ??= new Localization();
     private string m_language = "English";
-    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
 
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) { m_language = language; m_words.Clear(); }
-
-    public string Localize(string text)
-    {
-        if (string.IsNullOrEmpty(text)) return text;
-        System.Text.StringBuilder result = new System.Text.StringBuilder();
-        for (int i = 0; i < text.Length;)
-        {
-            int end = i + 1;
-            if (text[i] == '$')
-                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
-            string word = text.Substring(i, end - i);
-            result.Append(word.Length > 1 && m_words.TryGetValue(word.Substring(1), out string value) ? value : word);
-            i = end;
-        }
-        return result.ToString();
-    }
+    public void SetLanguage(string language) { m_language = language; }
+    public string Localize(string text) => text;
 }

@@ -464,12 +464,12 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        private Color32[] _pixels;
-        public int width { get; }
-        public int height { get; }
         public FilterMode filterMode { get; set; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
-        public void SetPixels32(Color32[] colors) { _pixels = (Color32[])colors.Clone(); }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
+        /// <summary>
+        /// Nothing is drawn here, so the pixels are not kept.
+        /// </summary>
+        public void SetPixels32(Color32[] colors) { }
         public void Apply() { }
     }
 
