@@ -97,7 +97,7 @@ namespace VikingCosmeticMod
             }
         }
 
-        // HF01a: keep the guard active across the whole native GiveDefaultItems call.
+        // Keeps the guard active across the whole native GiveDefaultItems call.
         [HarmonyPatch]
         private static class DefaultItemsGuard
         {
@@ -130,7 +130,7 @@ namespace VikingCosmeticMod
             }
         }
 
-        // HF01a: equipment-only native diagnostics.
+        // Equipment-only native diagnostics.
         [HarmonyPatch]
         private static class DefaultItemDiagnostic
         {
