@@ -239,7 +239,7 @@ namespace VikingCosmeticMod
             // the list's current bounds.
             int graveIndex = graveItems.IndexOf(item);
             Vector2i oldPosition = item.m_gridPos;
-            string oldMark = item.m_customData["com.obvatec.vikingcosmeticmod.grave.v1"];
+            string oldMark = item.m_customData[GraveStorage.Marker];
             bool hadData = player.m_customData.TryGetValue(Key, out string oldData);
             try
             {
@@ -247,7 +247,7 @@ namespace VikingCosmeticMod
                 item.m_gridPos = new Vector2i(0, slot);
                 // Removing the mark stops the stored piece from counting as a grave item; the
                 // rollback writes the mark back.
-                item.m_customData.Remove("com.obvatec.vikingcosmeticmod.grave.v1");
+                item.m_customData.Remove(GraveStorage.Marker);
                 storageItems.Add(item);
                 player.m_customData[Key] = Serialize();
                 // The grave is saved after the player data, so a failure in either rolls back
@@ -258,7 +258,7 @@ namespace VikingCosmeticMod
             {
                 storageItems.Remove(item);
                 item.m_gridPos = oldPosition;
-                item.m_customData["com.obvatec.vikingcosmeticmod.grave.v1"] = oldMark;
+                item.m_customData[GraveStorage.Marker] = oldMark;
                 if (!graveItems.Contains(item)) graveItems.Insert(Math.Min(Math.Max(graveIndex, 0), graveItems.Count), item);
                 if (hadData) player.m_customData[Key] = oldData; else player.m_customData.Remove(Key);
                 // The rollback save has its own try, so if it fails, that failure is only reported

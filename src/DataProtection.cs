@@ -78,7 +78,7 @@ namespace VikingCosmeticMod
         internal static void BackupRaw(Player p)
         {
             // No stored cosmetic data means no snapshot, not an error.
-            if (p.m_customData.TryGetValue("com.obvatec.vikingcosmeticmod.inventory.v1", out string raw)) Write(p, "cosmetics-v1", Utf8.GetBytes(raw));
+            if (p.m_customData.TryGetValue(CosmeticInventory.Key, out string raw)) Write(p, "cosmetics-v1", Utf8.GetBytes(raw));
         }
 
         internal static void BackupInventory(Player p, Inventory inv, string kind)

@@ -27,7 +27,7 @@ internal static class GraveStorage
     /// Player custom-data key holding the serialized cosmetic inventory while items are staged for
     /// death.
     /// </summary>
-    private const string InventoryKey = "com.obvatec.vikingcosmeticmod.inventory.v1";
+    private const string InventoryKey = CosmeticInventory.Key;
     /// <summary>
     /// Non-null only while death staging is active; it blocks a second staging and tells
     /// CleanMarker to keep markers on the main inventory.
