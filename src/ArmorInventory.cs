@@ -58,8 +58,8 @@ namespace VikingCosmeticMod
         /// Both arrays are indexed by slot; Cells is filled once by Build, Items is refilled by
         /// every Scan.
         /// </summary>
-        private static readonly InventoryElement[] Cells = new InventoryElement[6];
-        private static readonly ItemDrop.ItemData[] Items = new ItemDrop.ItemData[6];
+        private static readonly InventoryElement[] Cells = new InventoryElement[SlotCount];
+        private static readonly ItemDrop.ItemData[] Items = new ItemDrop.ItemData[SlotCount];
         private static readonly string[] Labels = { "Cabeça", "Peitoral", "Pernas", "Capa", "Trinket", "Utility" };
         /// <summary>
         /// Reflection handles resolve to null if the member is absent, and each user checks for
@@ -440,7 +440,7 @@ namespace VikingCosmeticMod
         /// </summary>
         internal static bool ValidRecoveryItem(ItemDrop.ItemData item, int slot)
         {
-            return slot >= 0 && slot < 6 && Eligible(item) && SlotFor(item) == slot &&
+            return slot >= 0 && slot < SlotCount && Eligible(item) && SlotFor(item) == slot &&
                 !item.m_equipped && item.m_dropPrefab != null && ObjectDB.instance != null &&
                 ObjectDB.instance.GetItemPrefab(item.m_dropPrefab.name.GetStableHashCode()) != null;
         }
@@ -497,7 +497,7 @@ namespace VikingCosmeticMod
         private static bool Main(Inventory inv)
         {
             return inv != null && Player.m_localPlayer != null && inv == Player.m_localPlayer.GetInventory() &&
-                inv.GetWidth() == 8 && inv.GetHeight() == 4;
+                inv.GetWidth() == MainWidth && inv.GetHeight() == MainHeight;
         }
 
         /// <summary>
@@ -506,8 +506,8 @@ namespace VikingCosmeticMod
         /// </summary>
         private static bool Reserved(ItemDrop.ItemData item)
         {
-            return item != null && item.m_gridPos.y == 4 && item.m_gridPos.x >= 0 &&
-                item.m_gridPos.x < 6 && SlotFor(item) == item.m_gridPos.x;
+            return item != null && item.m_gridPos.y == MainHeight && item.m_gridPos.x >= 0 &&
+                item.m_gridPos.x < SlotCount && SlotFor(item) == item.m_gridPos.x;
         }
 
         internal static bool IsReservedPosition(ItemDrop.ItemData item)
@@ -520,8 +520,8 @@ namespace VikingCosmeticMod
         /// </summary>
         private static bool Conventional(ItemDrop.ItemData item)
         {
-            return item != null && item.m_gridPos.x >= 0 && item.m_gridPos.x < 8 &&
-                item.m_gridPos.y >= 0 && item.m_gridPos.y < 4;
+            return item != null && item.m_gridPos.x >= 0 && item.m_gridPos.x < MainWidth &&
+                item.m_gridPos.y >= 0 && item.m_gridPos.y < MainHeight;
         }
 
         /// <summary>
@@ -547,7 +547,7 @@ namespace VikingCosmeticMod
         private static bool Free(Inventory inv, out Vector2i pos)
         {
             for (int y = MainHeight - 1; y >= 0; y--)
-                for (int x = 0; x < 8; x++)
+                for (int x = 0; x < MainWidth; x++)
                     if (inv.GetItemAt(x, y) == null) { pos = new Vector2i(x, y); return true; }
             pos = new Vector2i(-1, -1);
             return false;
@@ -590,7 +590,7 @@ namespace VikingCosmeticMod
             foreach (ItemDrop.ItemData item in inv.GetAllItems())
             {
                 if (!Conventional(item) && (!Reserved(item) || !Eligible(item))) return;
-                if (!occupied.Add(item.m_gridPos.y * 8 + item.m_gridPos.x)) return;
+                if (!occupied.Add(item.m_gridPos.y * MainWidth + item.m_gridPos.x)) return;
             }
 
             _reconciling = true;
@@ -601,7 +601,7 @@ namespace VikingCosmeticMod
                 // reserved is whatever occupies the slot's reserved cell.
                 for (int slot = 0; slot < SlotCount; slot++)
                 {
-                    ItemDrop.ItemData reserved = inv.GetItemAt(slot, 4);
+                    ItemDrop.ItemData reserved = inv.GetItemAt(slot, MainHeight);
                     ItemDrop.ItemData current = null;
                     foreach (ItemDrop.ItemData item in inv.GetAllItems())
                         if (Eligible(item) && SlotFor(item) == slot && p.IsItemEquiped(item))
@@ -615,7 +615,7 @@ namespace VikingCosmeticMod
                         {
                             Vector2i pos = current.m_gridPos;
                             if (reserved != null) reserved.m_gridPos = pos;
-                            current.m_gridPos = new Vector2i(slot, 4);
+                            current.m_gridPos = new Vector2i(slot, MainHeight);
                             changed = true;
                         }
                     }
@@ -787,7 +787,7 @@ namespace VikingCosmeticMod
             _panel.SetParent(cosmetic.parent, false);
             _panel.anchorMin = _panel.anchorMax = cosmetic.anchorMin;
             _panel.pivot = cosmetic.pivot;
-            _panel.sizeDelta = new Vector2(424f, PanelHeight);
+            _panel.sizeDelta = new Vector2(CosmeticPanel.PanelWidth, PanelHeight);
             panel.AddComponent<LayoutElement>().ignoreLayout = true;
             Image background = panel.AddComponent<Image>();
             background.sprite = source.sprite;
@@ -810,7 +810,7 @@ namespace VikingCosmeticMod
                 rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
                 rt.pivot = new Vector2(0.5f, 0.5f);
                 rt.localScale = Vector3.one;
-                rt.sizeDelta = new Vector2(64f, 64f);
+                rt.sizeDelta = new Vector2(CosmeticPanel.SlotSize, CosmeticPanel.SlotSize);
                 rt.anchoredPosition = CosmeticPanel.SlotPosition(i);
                 InventoryElement element = clone.GetComponent<InventoryElement>();
                 Cells[i] = element;
