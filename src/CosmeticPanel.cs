@@ -34,7 +34,7 @@ internal static class CosmeticPanel
     /// Icon images of the eye buttons, indexed by slot. BuildEye fills them and Destroy clears
     /// them, so RenderEye skips a slot while no panel exists.
     /// </summary>
-    private static readonly Image[] EyeImages = new Image[4];
+    private static readonly Image[] EyeImages = new Image[CosmeticInventory.SlotCount];
     /// <summary>
     /// Both eye sprites are drawn once and shared by all four buttons; Destroy frees them together
     /// with their textures.
@@ -228,7 +228,7 @@ internal static class CosmeticPanel
             _ghost.transform.position = ZInput.pointerPosition;
         // All four slots redraw on every frame, so state changes made elsewhere appear without any
         // event.
-        for (int i = 0; i < 4; i++) { Render(i); RenderEye(i); }
+        for (int i = 0; i < CosmeticInventory.SlotCount; i++) { Render(i); RenderEye(i); }
         // The other two panels sync only after this panel is active and positioned, and they
         // receive it as their reference.
         ArmorInventory.Sync(gui, _panel);
@@ -282,7 +282,7 @@ internal static class CosmeticPanel
         image.raycastTarget = true;
         AddLabel("Title", "Cosméticos", titleSource, 21f, new Vector2(CosmeticWidth * 0.5f, -16f), new Vector2(272f, 28f));
 
-        for (int index = 0; index < 4; index++)
+        for (int index = 0; index < CosmeticInventory.SlotCount; index++)
         {
             // A per-iteration copy for the lambdas. All closures over the for-loop variable would
             // share it and see 4 after the loop.
@@ -647,7 +647,7 @@ internal static class CosmeticPanel
         ArmorInventory.Destroy();
         if (_panel != null) UnityEngine.Object.Destroy(_panel.gameObject);
         _owner = null; _panel = null;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < CosmeticInventory.SlotCount; i++)
         {
             Slots[i] = null; Displayed[i] = null; EyeImages[i] = null;
         }
@@ -676,8 +676,8 @@ internal static class CosmeticPanel
     /// Slots holds the cloned elements, and Displayed holds the item each one last showed. Render
     /// compares against Displayed.
     /// </summary>
-    private static readonly InventoryElement[] Slots = new InventoryElement[4];
-    private static readonly ItemDrop.ItemData[] Displayed = new ItemDrop.ItemData[4];
+    private static readonly InventoryElement[] Slots = new InventoryElement[CosmeticInventory.SlotCount];
+    private static readonly ItemDrop.ItemData[] Displayed = new ItemDrop.ItemData[CosmeticInventory.SlotCount];
     /// <summary>
     /// -1 means none. LeftDown sets _armed and BeginGhost reads it; _dragSource is the slot of the
     /// running ghost drag.

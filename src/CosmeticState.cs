@@ -17,7 +17,7 @@ namespace VikingCosmeticMod
         /// <summary>
         /// Indexed by slot and filled by SyncHashes; a default entry with hash 0 means no cosmetic.
         /// </summary>
-        private readonly VisualItem[] _visuals = new VisualItem[4];
+        private readonly VisualItem[] _visuals = new VisualItem[CosmeticInventory.SlotCount];
         internal int Revision { get; private set; }
         private const string VisibilityKey = "VCM_Visibility_v1";
         /// <summary>
@@ -29,17 +29,17 @@ namespace VikingCosmeticMod
         {
             Player player = Plugin.StateOwner;
             string raw; int mask;
-            return slot >= 0 && slot < 4 && player != null && player.m_customData != null &&
+            return slot >= 0 && slot < CosmeticInventory.SlotCount && player != null && player.m_customData != null &&
                 player.m_customData.TryGetValue(VisibilityKey, out raw) && int.TryParse(raw, out mask) && mask >= 0 && mask <= 15 && (mask & (1 << slot)) != 0;
         }
         internal void ToggleHidden(int slot)
         {
             Player player = Player.m_localPlayer;
-            if (!Plugin.CosmeticsReady || player == null || player != Plugin.StateOwner || player.m_customData == null || slot < 0 || slot >= 4 || player.IsDead()) return;
+            if (!Plugin.CosmeticsReady || player == null || player != Plugin.StateOwner || player.m_customData == null || slot < 0 || slot >= CosmeticInventory.SlotCount || player.IsDead()) return;
             int mask = 0;
             // Rebuilt through IsHidden, so a malformed stored value starts over from 0 instead of
             // being flipped as is.
-            for (int current = 0; current < 4; current++) if (IsHidden(current)) mask |= 1 << current;
+            for (int current = 0; current < CosmeticInventory.SlotCount; current++) if (IsHidden(current)) mask |= 1 << current;
             mask ^= 1 << slot;
             player.m_customData[VisibilityKey] = mask.ToString(CultureInfo.InvariantCulture);
             // Raising Revision stops VisualRefresh's same-frame check from skipping the new setup.
@@ -65,7 +65,7 @@ namespace VikingCosmeticMod
         internal ItemDrop.ItemData GetItem(int slot)
         {
             // The cosmetic for a slot sits at grid position (0, slot) of the storage.
-            return Inventory.Ready && slot >= 0 && slot < 4 ? Inventory.Storage.GetItemAt(0, slot) : null;
+            return Inventory.Ready && slot >= 0 && slot < CosmeticInventory.SlotCount ? Inventory.Storage.GetItemAt(0, slot) : null;
         }
 
         internal bool IsReserved(ItemDrop.ItemData item)

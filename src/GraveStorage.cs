@@ -339,7 +339,7 @@ internal static class GraveStorage
             foreach (ItemDrop.ItemData item in cosItems)
             {
                 int slot = item.m_gridPos.y;
-                if (slot < 0 || slot >= 4 || !CosmeticInventory.ValidItem(item, slot)
+                if (slot < 0 || slot >= CosmeticInventory.SlotCount || !CosmeticInventory.ValidItem(item, slot)
                     || main.ContainsItem(item) || item.m_customData == null)
                 {
                     Plugin.Report("Death transfer blocked: invalid cosmetic item");
@@ -376,7 +376,7 @@ internal static class GraveStorage
                 }
                 // Adds ceil(4 / width) rows when cosmetics were staged: one row for width 8, four
                 // rows for width 1.
-                main.SetHeight(row + (state.Items.Count > 0 ? (4 + main.GetWidth() - 1) / main.GetWidth() : 0));
+                main.SetHeight(row + (state.Items.Count > 0 ? (CosmeticInventory.SlotCount + main.GetWidth() - 1) / main.GetWidth() : 0));
                 // Saves the cosmetic inventory's serialized state on the player so it can be
                 // restored from the player's data.
                 if (state.Items.Count > 0) __instance.m_customData[InventoryKey] = cos.Serialize();
