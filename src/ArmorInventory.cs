@@ -895,9 +895,9 @@ namespace VikingCosmeticMod
                     Vector3 center = overlay.InverseTransformPoint(rt.TransformPoint(rt.rect.center));
                     // This point lies on the rect's xMax edge, so the distance to the center
                     // doubled gives the width.
-                    Vector3 left = overlay.InverseTransformPoint(rt.TransformPoint(new Vector3(rt.rect.xMax, rt.rect.center.y, 0f)));
-                    Vector3 bottom = overlay.InverseTransformPoint(rt.TransformPoint(new Vector3(rt.rect.center.x, rt.rect.yMax, 0f)));
-                    float width = Mathf.Abs(left.x - center.x) * 2f, height = Mathf.Abs(bottom.y - center.y) * 2f;
+                    Vector3 right = overlay.InverseTransformPoint(rt.TransformPoint(new Vector3(rt.rect.xMax, rt.rect.center.y, 0f)));
+                    Vector3 top = overlay.InverseTransformPoint(rt.TransformPoint(new Vector3(rt.rect.center.x, rt.rect.yMax, 0f)));
+                    float width = Mathf.Abs(right.x - center.x) * 2f, height = Mathf.Abs(top.y - center.y) * 2f;
                     if (width < 4f || height < 4f || width > 64f || height > 64f) continue;
                     float aspect = width / height;
                     if (aspect > 1.8f || aspect < 1f / 1.8f) continue;

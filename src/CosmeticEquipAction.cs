@@ -18,8 +18,8 @@ namespace VikingCosmeticMod;
 
 internal static class CosmeticEquipAction
 {
-    private static readonly MethodInfo Queue = AccessTools.Method(typeof(Player), "QueueEquipAction", [typeof(ItemDrop.ItemData)]);
-    private static readonly MethodInfo Unqueue = AccessTools.Method(typeof(Player), "QueueUnequipAction", [typeof(ItemDrop.ItemData)]);
+    private static readonly MethodInfo QueueEquip = AccessTools.Method(typeof(Player), "QueueEquipAction", [typeof(ItemDrop.ItemData)]);
+    private static readonly MethodInfo QueueUnequip = AccessTools.Method(typeof(Player), "QueueUnequipAction", [typeof(ItemDrop.ItemData)]);
     private static readonly FieldInfo Actions = AccessTools.Field(typeof(Player), "m_actionQueue");
     /// <summary>
     /// Maps each queued action created here to whether it is a removal; all entries belong to
@@ -95,7 +95,7 @@ internal static class CosmeticEquipAction
 
     private static bool Enqueue(Player p, ItemDrop.ItemData item, bool remove)
     {
-        if (!Valid(p, item, remove) || Queue == null || Unqueue == null) return false;
+        if (!Valid(p, item, remove) || QueueEquip == null || QueueUnequip == null) return false;
         // Only one player may own pending entries, so switching players cancels the previous
         // player's entries first.
         if (_owner != null && !ReferenceEquals(_owner, p)) Cancel();
@@ -109,7 +109,7 @@ internal static class CosmeticEquipAction
                 if (CosmeticInventory.SlotFor(action.m_item) == CosmeticInventory.SlotFor(item)) return false;
         try
         {
-            (remove ? Unqueue : Queue).Invoke(p, [item]);
+            (remove ? QueueUnequip : QueueEquip).Invoke(p, [item]);
             // The native method adds the action, which is found by matching item and type; if none
             // matches, nothing is recorded and false is returned.
             foreach (var action in queue)
@@ -233,10 +233,10 @@ internal static class CosmeticEquipAction
         {
             if (!Session(__instance) || __0 == null || CosmeticInventory.SlotFor(__0) < 0 ||
                 __0.m_shared.m_equipDuration > 0f || (List(__instance)?.Count ?? 0) <= 0 ||
-                Queue == null || Unqueue == null || !__instance.GetInventory().ContainsItem(__0)) return true;
+                QueueEquip == null || QueueUnequip == null || !__instance.GetInventory().ContainsItem(__0)) return true;
             if (__instance.InAttack()) { __result = true; return false; }
-            if (__instance.IsItemEquiped(__0)) Unqueue.Invoke(__instance, [__0]);
-            else Queue.Invoke(__instance, [__0]);
+            if (__instance.IsItemEquiped(__0)) QueueUnequip.Invoke(__instance, [__0]);
+            else QueueEquip.Invoke(__instance, [__0]);
             __result = true;
             return false;
         }

@@ -245,9 +245,9 @@ internal static class CosmeticPanel
         var elementPrefab = gui.m_playerGrid.m_elementPrefab;
         var background = gui.m_player.Find("Bkg")?.GetComponent<Image>();
         var titleSource = gui.m_containerName;
-        var costSource = gui.m_armor;
+        var armorSource = gui.m_armor;
         if (parent == null || elementPrefab == null || background == null || titleSource == null ||
-            titleSource.font == null || costSource == null || costSource.font == null ||
+            titleSource.font == null || armorSource == null || armorSource.font == null ||
             SetupDrag == null || DragItemField == null || DragInventoryField == null ||
             elementPrefab.GetComponent<InventoryElement>() is not { m_button: { }, m_icon: { }, m_equiped: { }, m_selected: { }, m_tooltip: { }, m_dropFocus: { } } ||
             elementPrefab.GetComponentInChildren<UIInputHandler>(true) == null ||
