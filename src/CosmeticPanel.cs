@@ -418,8 +418,7 @@ internal static class CosmeticPanel
         var player = Player.m_localPlayer;
         if (!Plugin.CosmeticsReady || player == null || player.IsDead() || player.IsTeleporting() ||
             player.InCutscene() || !ReferenceEquals(player, Plugin.StateOwner)) return false;
-        VisEquipment visual;
-        if (!VisualRefresh.TryGetLocalVisual(out visual)) return false;
+        if (!VisualRefresh.TryGetLocalVisual(out _)) return false;
         var state = Plugin.Cosmetics;
         if (!state.Inventory.Transfer(player, slot, item, out string error))
         {

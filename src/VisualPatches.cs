@@ -62,7 +62,7 @@ namespace VikingCosmeticMod
                     // local field is updated.
                     if (!___m_nview.IsOwner()) return;
                     object key = QualityKey != null ? QualityKey.GetValue(null) : null;
-                    if (key is int) { zdo.Set((int)key, __2); }
+                    if (key is int qualityKey) { zdo.Set(qualityKey, __2); }
                     else { if (!_warned) { _warned = true; Plugin.Warning("VISUAL", "Chave nativa de qualidade da capa indisponível; comportamento original preservado."); } return; }
                 }
                 ___m_shoulderItemQuality = __2;
