@@ -118,7 +118,7 @@ namespace VikingCosmeticMod
             Text(panel, "Title", heading, title, 21f, new Vector2(212f, -18f), new Vector2(408f, 28f));
             // The empty cells use the same positions as moved elements, so each moved element
             // covers its cell.
-            for (int i = 0; i < count; i++) { RectTransform r = Child(panel, "Empty_" + i, Position(i), new Vector2(64f, 64f)); CopyImage(cell, r.gameObject.AddComponent<Image>(), false); }
+            for (int i = 0; i < count; i++) { RectTransform r = Child(panel, "Empty_" + i, Position(i), new Vector2(CosmeticPanel.SlotSize, CosmeticPanel.SlotSize)); CopyImage(cell, r.gameObject.AddComponent<Image>(), false); }
             go.SetActive(true); return panel;
         }
         /// <summary>
@@ -149,7 +149,7 @@ namespace VikingCosmeticMod
             // Restore can undo it exactly.
             Placed[i] = new Placement { Element = element, Rect = rt, Parent = rt.parent, AnchorMin = rt.anchorMin, AnchorMax = rt.anchorMax, Pivot = rt.pivot, Size = rt.sizeDelta, Position = rt.anchoredPosition3D, Scale = rt.localScale, Rotation = rt.localRotation, Sibling = rt.GetSiblingIndex() };
             // SetAsLastSibling draws the element above that column's empty cells.
-            rt.SetParent(i < 4 ? _panel : _armorPanel, false); Vector2 left = new Vector2(0f, 1f); rt.anchorMax = left; rt.anchorMin = left; rt.pivot = new Vector2(.5f, .5f); rt.localScale = Vector3.one; rt.localRotation = Quaternion.identity; rt.sizeDelta = new Vector2(64f, 64f); rt.anchoredPosition = Position(i < 4 ? i : i - 4); rt.SetAsLastSibling();
+            rt.SetParent(i < 4 ? _panel : _armorPanel, false); Vector2 left = new Vector2(0f, 1f); rt.anchorMax = left; rt.anchorMin = left; rt.pivot = new Vector2(.5f, .5f); rt.localScale = Vector3.one; rt.localRotation = Quaternion.identity; rt.sizeDelta = new Vector2(CosmeticPanel.SlotSize, CosmeticPanel.SlotSize); rt.anchoredPosition = Position(i < 4 ? i : i - 4); rt.SetAsLastSibling();
         }
 
         private static void Restore(int i)
